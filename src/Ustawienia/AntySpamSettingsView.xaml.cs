@@ -9,7 +9,7 @@ using MessageBox = System.Windows.MessageBox;
 
 namespace zensatia.Ustawienia
 {
-    public partial class AntySpamSettingsView : UserControl
+    public partial class AntySpamSettingsView : TabItem
     {
         private bool _ustawieniaWczytane;
 

@@ -9,7 +9,7 @@ using MessageBox = System.Windows.MessageBox;
 
 namespace zensatia.Ustawienia
 {
-    public partial class KontoPocztoweView : UserControl
+    public partial class KontoPocztoweView : TabItem
     {
         /// <summary>
         /// Holds a reference to the active profile's Email object, so the writes in

@@ -8,7 +8,7 @@ using MessageBox = System.Windows.MessageBox;
 
 namespace zensatia.Ustawienia
 {
-    public partial class PracaWTleView : UserControl
+    public partial class PracaWTleView : TabItem
     {
         private bool _ustawieniaWczytane;
 

@@ -10,7 +10,7 @@ using MessageBox = System.Windows.MessageBox;
 
 namespace zensatia.Ustawienia
 {
-    public partial class WydrukSettingsView : UserControl
+    public partial class WydrukSettingsView : TabItem
     {
         private bool _isLoaded;
         private bool _ustawieniaWczytane;
