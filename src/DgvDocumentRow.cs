@@ -53,6 +53,20 @@ namespace zensatia
             }
         }
 
+        public string Numer => Dokument != null ? Dokument.Numer : "";
+
+        public string Kontrahent => Dokument != null ? Dokument.KontrahentNazwa : "";
+
+        public string Email => Dokument != null ? Dokument.Email : "";
+
+        public string Nip => Dokument != null ? Dokument.KontrahentNip : "";
+
+        public string Termin => Dokument != null ? Dokument.TerminPlatnosci.ToString("dd.MM.yyyy") : "";
+
+        public string Monit1 => Dokument?.Monit1 != null ? Dokument.Monit1.Value.ToString("dd.MM.yyyy") : "";
+
+        public string Kwota => Dokument != null ? Dokument.KwotaBrutto.ToString("N2") + " " + Dokument.Waluta : "";
+
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
         protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string name = null)

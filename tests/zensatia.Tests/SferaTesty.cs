@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace zensatia.Tests
@@ -52,6 +54,7 @@ namespace zensatia.Tests
             var lista = new MonitorService(p, null).PobierzMonity1(2);
 
             Assert.Equal(new[] { "FS 3/TEST", "FS 6/TEST" }, lista.Select(d => d.Numer));
+            Assert.Equal("", new DgvDocumentRow(lista[0]).Monit1);
         }
 
         [Fact]
@@ -65,6 +68,27 @@ namespace zensatia.Tests
             Assert.Equal("FS 4/TEST", d.Numer);
             Assert.Equal("EUR", d.Waluta);
             Assert.Equal(DateTime.Today.AddDays(-14), d.Monit1.Value.Date);
+        }
+
+        [Fact]
+        public void Wiersz_listy_wypelnia_kazda_kolumne_siatki()
+        {
+            var p = _s.UruchomSfere();
+            var wiersz = new DgvDocumentRow(new MonitorService(p, null).PobierzMonity2(2, 7)[0]);
+            string xaml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../src/Moduly/ModulView.xaml"));
+
+            var kolumny = Regex.Matches(xaml, @"Column [^>]*Binding=""\{Binding (\w+)");
+
+            Assert.NotEmpty(kolumny);
+            foreach (Match m in kolumny)
+            {
+                var wlasciwosc = typeof(DgvDocumentRow).GetProperty(m.Groups[1].Value);
+                Assert.True(wlasciwosc != null, m.Groups[1].Value);
+                // Status stays empty until the row is sent.
+                if (m.Groups[1].Value != "Status") Assert.NotEqual("", wlasciwosc.GetValue(wiersz)?.ToString() ?? "");
+            }
+            Assert.Equal(DateTime.Today.AddDays(-14).ToString("dd.MM.yyyy"), wiersz.Monit1);
+            Assert.Equal(wiersz.Dokument.KwotaBrutto.ToString("N2") + " EUR", wiersz.Kwota);
         }
     }
 }
