@@ -957,6 +957,15 @@ namespace zensatia.Moduly
                     return;
                 }
 
+                // Tray balloon about a failed or broken-off send; the window decides whether it is hidden.
+                if (wynik.Bledy > 0 || wynik.PrzerwanoWatchdogSmtp || wynik.PrzerwanoBladLogowaniaSmtp)
+                {
+                    (Window.GetWindow(this) as MainWindow)?.PokazBalonBledu(_nazwaModulu + ": "
+                        + (wynik.PrzerwanoWatchdogSmtp ? "przerwano — serwer SMTP nie odpowiada. "
+                        : wynik.PrzerwanoBladLogowaniaSmtp ? "przerwano — serwer SMTP odrzuca logowanie lub nadawcę. " : "")
+                        + "Wysłano: " + wynik.Sukcesy + ", Błędy: " + wynik.Bledy);
+                }
+
                 if (wynik.PrzerwanoWatchdogSmtp)
                 {
                     txtStatus.Text = "Przerwano — serwer SMTP nie odpowiada. Wysłano: " + wynik.Sukcesy + ", Błędy: " + wynik.Bledy;

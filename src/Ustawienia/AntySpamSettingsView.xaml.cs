@@ -71,6 +71,12 @@ namespace zensatia.Ustawienia
                 MessageBox.Show("Wpisz w każdym polu liczbę złożoną z samych cyfr.", "Antyspam", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            // The send draws the pause between "od" and "do"; a reversed range would stop it.
+            if (od > @do)
+            {
+                MessageBox.Show("Pauza „od” nie może być większa niż pauza „do”.", "Antyspam", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             try
             {
                 var a = UIManager.Ustawienia.Aktywny.AntySpam;

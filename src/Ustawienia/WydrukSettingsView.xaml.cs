@@ -103,6 +103,7 @@ namespace zensatia.Ustawienia
                 checkBoxWylaczStopke.IsChecked = profil.WylaczStopke;
                 checkBoxPdfArchiwum.IsChecked = profil.PdfArchiwumWlaczone;
                 textBoxPdfArchiwumKatalog.Text = profil.PdfArchiwumKatalog ?? "";
+                textBlockStopkaPodglad.Text = ApiNexoDodatki2.HtmlNaTekst.Konwertuj(MonitorService.StopkaReklamowaHtml());
                 UstawStanArchiwum();
             }
             catch (Exception ex)
