@@ -83,6 +83,7 @@ namespace zensatia.Serwis
         private HashSet<Int32> _subiektyPrzed = new HashSet<Int32>(); // PID-y Subiekta GT już działającego przed tym przebiegiem — tych nie ruszamy
         private volatile Boolean _startSferyWrocil;         // wywołanie SferaService.Uruchom() wróciło
         private volatile Boolean _straznikKonczyProces;     // strażnik sam kończy proces po zgłoszeniu błędu i wysłaniu raportu
+        private readonly Object _blokadaStartuSfery = new Object(); // powrót startu Sfery i przejęcie zakończenia przez strażnika — jedno albo drugie
 
         public const Int32 LIMIT_DOKUMENTU_SEKUND = 900;
 
@@ -384,8 +385,11 @@ namespace zensatia.Serwis
             finally
             {
                 // Wynik uruchomienia ważny tylko jeśli strażnik nie przejął startu.
-                wynikUstawiony = Interlocked.CompareExchange(ref _stanStartuSfery, STAN_START_ZAKONCZONY, STAN_START_TRWA) == STAN_START_TRWA;
-                _startSferyWrocil = true;
+                lock (_blokadaStartuSfery)
+                {
+                    wynikUstawiony = Interlocked.CompareExchange(ref _stanStartuSfery, STAN_START_ZAKONCZONY, STAN_START_TRWA) == STAN_START_TRWA;
+                    _startSferyWrocil = true;
+                }
             }
 
             if (!wynikUstawiony)
@@ -460,11 +464,16 @@ namespace zensatia.Serwis
                 // path (exit code 2, Sfera closed in finally).
                 for (Int32 i = 0; i < oknoPoJegoUstaweniu && !_startSferyWrocil; i++)
                     Thread.Sleep(1000);
-                if (_startSferyWrocil)
-                    return; // wątek startu zgłosi błąd sam
+                // Under the lock the start call either has returned (its thread reports) or will
+                // see _straznikKonczyProces set and wait for Environment.Exit.
+                lock (_blokadaStartuSfery)
+                {
+                    if (_startSferyWrocil)
+                        return; // wątek startu zgłosi błąd sam
 
-                // Start nie wrócił — strażnik zgłasza błąd, wysyła raport i kończy proces
-                _straznikKonczyProces = true;
+                    // Start nie wrócił — strażnik zgłasza błąd, wysyła raport i kończy proces
+                    _straznikKonczyProces = true;
+                }
                 var alert = new BladKrytycznyWsadu(KomunikatZawieszonegoStartu() + ". " + PODPOWIEDZ_ZAWIESZONY_START);
                     _powiadomienia.Blad(alert.Message, "BŁĄD KRYTYCZNY");
                 ZapiszPlikBleduKrytycznego(alert);
@@ -477,8 +486,9 @@ namespace zensatia.Serwis
                 catch { }
                 // The watchdog failed and the start call still has not returned, so nobody else
                 // would end the process. Marking it here makes finally exit with code 2.
-                if (!_startSferyWrocil)
-                    _straznikKonczyProces = true;
+                lock (_blokadaStartuSfery)
+                    if (!_startSferyWrocil)
+                        _straznikKonczyProces = true;
             }
             finally
             {
