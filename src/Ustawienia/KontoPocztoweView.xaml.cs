@@ -152,13 +152,13 @@ namespace zensatia.Ustawienia
             _settings.MailUzytkownik = textBoxMailUzytkownik.Text;
             _settings.MailHaslo = passwordBoxMailHaslo.Password;
             // A port that does not parse, such as an empty field, leaves the old value. A parsed
-            // one is clamped to 0..9999999, for example 12345678 becomes 9999999.
+            // one is clamped to 0..65535, the range of a TCP port, for example 70000 becomes 65535.
             if (int.TryParse(textBoxMailPort.Text, out int port))
             {
                 if (port < 0)
                     port = 0;
-                if (port > 9999999)
-                    port = 9999999;
+                if (port > 65535)
+                    port = 65535;
                 _settings.MailPort = port;
             }
             _settings.MailSSL = checkBoxMailSsl.IsChecked == true;
