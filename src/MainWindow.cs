@@ -483,7 +483,14 @@ namespace zensatia
                     if (usr != null)
                         comboBoxOperatorGT.SelectedItem = usr;
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    // The previous entity's operators must not stay on the list for this one.
+                    userzy = new List<InsUzytkownik>();
+                    this.comboBoxOperatorGT.ItemsSource = null;
+                    MessageBox.Show($"Nie udało się wczytać operatorów podmiotu \"{podmiot}\":\n\n" + ex.Message,
+                        "Błąd", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
                 finally
                 {
                     if (connection.State == ConnectionState.Open)
