@@ -471,7 +471,10 @@ namespace zensatia.Moduly
                 // Re-reads the stored value so the box shows what the profile actually kept.
                 tbParametr.Text = _parametr(Aktywny).ToString();
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Błąd zapisu ustawień modułu: " + ex.Message, "Błąd", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
