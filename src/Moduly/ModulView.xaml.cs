@@ -354,22 +354,22 @@ namespace zensatia.Moduly
 
         /// <summary>
         /// Monit 2 wymaga licencji All Inclusive — bez niej przyciski „Pobierz” i „Wyślij” są zablokowane,
-        /// a powód braku licencji ustalamy w tle, bez blokowania UI.
+        /// a powód braku licencji ustalamy w tle, bez blokowania UI; zwrócone zadanie kończy się po jego wpisaniu.
         /// </summary>
-        public void OdswiezStanAllIn()
+        public Task OdswiezStanAllIn()
         {
             // Modules without the licence requirement are treated as licensed, which keeps the
             // shared button logic in UstawStanPracy uniform.
             if (!_wymagaAllInclusive)
             {
                 _maAllInclusive = true;
-                return;
+                return Task.CompletedTask;
             }
 
             _maAllInclusive = UstawieniaGlobalne.AllInclusive;
             UstawStanBramki();
 
-            if (_maAllInclusive) return;
+            if (_maAllInclusive) return Task.CompletedTask;
 
             var nip = (Aktywny.Licencja_NIP ?? "").Trim();
             // Each call bumps the generation; a background licence check that finishes after a
@@ -377,7 +377,7 @@ namespace zensatia.Moduly
             // result, so an old reason never overwrites the current one.
             var mojePokolenie = ++_pokolenieBramki; // unieważnia ewentualny poprzedni wynik w tle
 
-            Task.Run(() =>
+            return Task.Run(() =>
             {
                 StatusLicencji status = null;
                 // Any exception from the check is swallowed and leaves status null, which
@@ -869,7 +869,8 @@ namespace zensatia.Moduly
                 {
                     var profilBramki = Aktywny;
                     await Task.Run(() => MonitorService.OdswiezStanLicencji(profilBramki));
-                    OdswiezStanAllIn();
+                    // Awaited so that the warning below shows the reason of this check.
+                    await OdswiezStanAllIn();
                 }
                 finally
                 {
