@@ -6,8 +6,6 @@ namespace zensatia
 {
     public static class Funkcje
     {
-        #region SR2_PublicFunctions
-
         /// <summary>
         /// Usuwa z nazwy pliku wszystkie niepoprawne znaki
         /// </summary>
@@ -59,6 +57,5 @@ namespace zensatia
                 return null;
             }
         }
-        #endregion
     }
 }

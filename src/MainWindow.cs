@@ -669,8 +669,8 @@ namespace zensatia
                 if (UstawieniaGlobalne.Demo && sender != null)
                 {
                     MessageBox.Show("Program działa w wersji demo.\n\nTo znaczy, że w jednym przebiegu " +
-                        "wysłane zostaną maksymalnie " + 2 +
-                        " wiadomości, a łącznie " + 20 + ".\n" +
+                        "wysłane zostaną maksymalnie " + LicznikWysylekDemo.LIMIT_NA_URUCHOMIENIE +
+                        " wiadomości, a łącznie " + LicznikWysylekDemo.LIMIT_GLOBALNY + ".\n" +
                         "Jeśli chcesz skorzystać z pełnej funkcjonalności musisz zakupić licencję.",
                         "Wersja demo", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }

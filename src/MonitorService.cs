@@ -216,12 +216,12 @@ namespace zensatia
         {
             // PobierzMonity fills _ostatnieDefinicje. It must run before OstrzezOBrakuPola reads
             // those definitions.
-            var wHamping = PobierzMonity(dniPoTerminie, dniOdMonitu1: 0, postep, ct)
+            var wynik = PobierzMonity(dniPoTerminie, dniOdMonitu1: 0, postep, ct)
                 .Where(d => d.Monit1 == null)
                 .ToList();
             OstrzezOBrakuPola(_log, _ostatnieDefinicje, "A_Monit1",
-                wHamping.Select(d => d.TypObiektuPolWlasnych), ERodzajInfo.Ostrzezenie);
-            return wHamping;
+                wynik.Select(d => d.TypObiektuPolWlasnych), ERodzajInfo.Ostrzezenie);
+            return wynik;
         }
 
         /// <summary>

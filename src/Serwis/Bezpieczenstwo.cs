@@ -33,10 +33,10 @@ namespace zensatia.Serwis
             if (string.IsNullOrEmpty(jawne)) return "";
             try
             {
-                byte[] bzyta = Encoding.UTF8.GetBytes(jawne);
+                byte[] bajty = Encoding.UTF8.GetBytes(jawne);
                 // CurrentUser scope ties the result to this Windows account on this machine, so
                 // copied settings decrypt to nothing.
-                byte[] zaszyfrowane = ProtectedData.Protect(bzyta, _entropia, DataProtectionScope.CurrentUser);
+                byte[] zaszyfrowane = ProtectedData.Protect(bajty, _entropia, DataProtectionScope.CurrentUser);
                 return Convert.ToBase64String(zaszyfrowane);
             }
             catch
@@ -58,10 +58,10 @@ namespace zensatia.Serwis
             if (string.IsNullOrEmpty(zaszyfrowaneBase64)) return "";
             try
             {
-                byte[] bzyta = Convert.FromBase64String(zaszyfrowaneBase64);
+                byte[] bajty = Convert.FromBase64String(zaszyfrowaneBase64);
                 // Throws for a different user, a different machine or altered entropy; the catch
                 // turns all of these into an empty string.
-                byte[] odszyfrowane = ProtectedData.Unprotect(bzyta, _entropia, DataProtectionScope.CurrentUser);
+                byte[] odszyfrowane = ProtectedData.Unprotect(bajty, _entropia, DataProtectionScope.CurrentUser);
                 return Encoding.UTF8.GetString(odszyfrowane);
             }
             catch
@@ -82,9 +82,9 @@ namespace zensatia.Serwis
             if (string.IsNullOrEmpty(zaszyfrowaneBase64)) return true;
             try
             {
-                byte[] bzyta = Convert.FromBase64String(zaszyfrowaneBase64);
+                byte[] bajty = Convert.FromBase64String(zaszyfrowaneBase64);
                 // The decrypted bytes are discarded; only whether Unprotect throws matters here.
-                ProtectedData.Unprotect(bzyta, _entropia, DataProtectionScope.CurrentUser);
+                ProtectedData.Unprotect(bajty, _entropia, DataProtectionScope.CurrentUser);
                 return true;
             }
             catch
