@@ -24,11 +24,11 @@ namespace zensatia
             var argsDict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < e.Args.Length; i++)
             {
-                string szablon = e.Args[i];
+                string argument = e.Args[i];
                 // A switch takes the next argument as its value only when that argument does not
                 // start with "-". Otherwise the value is an empty string, and a repeated switch
                 // keeps its last value.
-                if (szablon.StartsWith("-"))
+                if (argument.StartsWith("-"))
                 {
                     string wartosc = null;
                     if (i + 1 < e.Args.Length && !e.Args[i + 1].StartsWith("-"))
@@ -36,7 +36,7 @@ namespace zensatia
                         wartosc = e.Args[i + 1];
                         i++;
                     }
-                    argsDict[szablon] = wartosc ?? string.Empty;
+                    argsDict[argument] = wartosc ?? string.Empty;
                 }
             }
 
@@ -145,10 +145,10 @@ namespace zensatia
             string nazwaProfilu = argsDict.TryGetValue("-profil", out var p) ? p : "";
             string akcja = argsDict.TryGetValue("-akcja", out var a) ? a : "";
 
-            // Bez okien i bez jednej instancji; 2 to kod zwracany, gdy akcja sie nie wykona.
+            // Bez okien i bez jednej instancji; KOD_BLAD_KRYTYCZNY to kod zwracany, gdy akcja sie nie wykona.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            // If the action throws, kod stays 2, so the scheduler sees a failure.
-            int kod = 2;
+            // If the action throws, kod stays KOD_BLAD_KRYTYCZNY, so the scheduler sees a failure.
+            int kod = TrybWsadowy.KOD_BLAD_KRYTYCZNY;
             try
             {
                 kod = await new TrybWsadowy(argsDict).UruchomAsync();

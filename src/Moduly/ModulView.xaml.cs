@@ -973,7 +973,7 @@ namespace zensatia.Moduly
                 if (wynik.PrzerwanoWatchdogSmtp)
                 {
                     txtStatus.Text = "Przerwano — serwer SMTP nie odpowiada. Wysłano: " + wynik.Sukcesy + ", Błędy: " + wynik.Bledy;
-                    log.Loguj("Przerwano wysyłkę — serwer poczty nie odpowiedział " + 10 + " razy pod rząd. " +
+                    log.Loguj("Przerwano wysyłkę — serwer poczty nie odpowiedział " + MonitorService.LIMIT_TIMEOUTOW_SMTP + " razy pod rząd. " +
                               "Zdążyło wyjść: " + wynik.Sukcesy + ".", ERodzajInfo.Blad);
                     log.Loguj("Pozostałe dokumenty NIE zostały oznaczone, więc pójdą przy następnym uruchomieniu — nic nie przepadło.", ERodzajInfo.Blad);
                     log.Loguj("Sprawdź dostępność serwera poczty i ustawienia SMTP (Ustawienia → Konto pocztowe).", ERodzajInfo.Blad);
@@ -983,7 +983,7 @@ namespace zensatia.Moduly
                 if (wynik.PrzerwanoBladLogowaniaSmtp)
                 {
                     txtStatus.Text = "Przerwano — serwer SMTP odrzuca logowanie lub nadawcę. Wysłano: " + wynik.Sukcesy + ", Błędy: " + wynik.Bledy;
-                    log.Loguj("Przerwano wysyłkę — serwer poczty " + 3 + " razy pod rząd odrzucił logowanie albo adres nadawcy. " +
+                    log.Loguj("Przerwano wysyłkę — serwer poczty " + MonitorService.LIMIT_ODMOW_LOGOWANIA_SMTP + " razy pod rząd odrzucił logowanie albo adres nadawcy. " +
                               "Zdążyło wyjść: " + wynik.Sukcesy + ".", ERodzajInfo.Blad);
                     log.Loguj("Pozostałe dokumenty NIE zostały oznaczone, więc pójdą przy następnym uruchomieniu — nic nie przepadło.", ERodzajInfo.Blad);
                     log.Loguj("Sprawdź hasło, użytkownika i adres nadawcy (Ustawienia → Konto pocztowe → „Mail testowy”).", ERodzajInfo.Blad);
