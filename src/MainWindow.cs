@@ -169,12 +169,12 @@ namespace zensatia
             _notifyIcon.MouseClick += (s, args) =>
             {
                 if (args.Button == Forms.MouseButtons.Left)
-                    WczytajZasobnik();
+                    PokazZZasobnika();
             };
-            _notifyIcon.DoubleClick += (s, args) => WczytajZasobnik();
+            _notifyIcon.DoubleClick += (s, args) => PokazZZasobnika();
 
             var menu = new Forms.ContextMenu();
-            menu.MenuItems.Add("Pokaż", (s, args) => WczytajZasobnik());
+            menu.MenuItems.Add("Pokaż", (s, args) => PokazZZasobnika());
             menu.MenuItems.Add("Zakończ", (s, args) =>
             {
                 _isExiting = true;
@@ -183,7 +183,7 @@ namespace zensatia
             _notifyIcon.ContextMenu = menu;
         }
 
-        private void WczytajZasobnik()
+        private void PokazZZasobnika()
         {
             PokazZTla();
             this.Activate();

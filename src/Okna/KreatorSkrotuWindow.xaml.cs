@@ -269,7 +269,7 @@ namespace zensatia.Okna
 
             // A field counts as present if it exists on any of the invoice object types, not
             // necessarily on all of them.
-            var brakujace = new List<string>(potrzebne).Where(pole =>
+            var brakujace = potrzebne.Where(pole =>
                 !PoleWlasneDok.TypyObiektowFaktur.Any(t => ZapytaniaSqlService.CzyJestPole(definicje, pole, t))).ToList();
             if (brakujace.Count == 0) return true;
 
@@ -592,14 +592,14 @@ namespace zensatia.Okna
         /// domeny/.\ przed nazwą).</summary>
         private static bool KontoZgodneZBiezacym(string konto)
         {
-            string biezaceSsam = Environment.UserName;
+            string biezaceSamo = Environment.UserName;
             string biezaceDomeny = Environment.UserDomainName + "\\" + Environment.UserName;
             // Three forms are accepted: the bare name, DOMAIN\name, and .\name. Example: for user
             // "jan" on "BIURO", "jan", "biuro\JAN" and ".\jan" all match. Any other form, such as
             // a UPN, counts as a different account.
-            return konto.Equals(biezaceSsam, StringComparison.OrdinalIgnoreCase)
+            return konto.Equals(biezaceSamo, StringComparison.OrdinalIgnoreCase)
                 || konto.Equals(biezaceDomeny, StringComparison.OrdinalIgnoreCase)
-                || konto.Equals(".\\" + biezaceSsam, StringComparison.OrdinalIgnoreCase);
+                || konto.Equals(".\\" + biezaceSamo, StringComparison.OrdinalIgnoreCase);
         }
     }
 }
