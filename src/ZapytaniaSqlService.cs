@@ -166,12 +166,6 @@ namespace zensatia
             // The custom-field object type comes from the document's own type and subtype, so the
             // join reads only that document's field row. Subtypes 3, 4 and 5 share one value, and
             // any other type or subtype yields 0.
-            const string relTypObiektuSql =
-                "CASE " +
-                "WHEN d.dok_Typ = 2 THEN " +
-                "CASE d.dok_Podtyp WHEN 0 THEN -2 WHEN 1 THEN -32 WHEN 2 THEN -33 WHEN 3 THEN -34 WHEN 4 THEN -34 WHEN 5 THEN -34 ELSE 0 END " +
-                "ELSE 0 END";
-
             // Rows are ordered by due date, then document id. The output order is therefore
             // stable, and the first row seen for a document is the one kept.
             var sql =
@@ -183,7 +177,7 @@ namespace zensatia
                 "JOIN dok__Dokument d ON d.dok_Id = f.nzf_IdDokumentAuto " +
                 "JOIN kh__Kontrahent k ON k.kh_Id = f.nzf_IdObiektu " +
                 "LEFT JOIN adr__Ewid a ON a.adr_IdObiektu = k.kh_Id AND a.adr_TypAdresu = 1 " +
-                "LEFT JOIN pw_Dane pw ON pw.pwd_IdObiektu = d.dok_Id AND pw.pwd_TypObiektu = (" + relTypObiektuSql + ") " +
+                "LEFT JOIN pw_Dane pw ON pw.pwd_IdObiektu = d.dok_Id AND pw.pwd_TypObiektu = (" + PoleWlasneDok.SqlTypObiektuFaktury + ") " +
                 "WHERE f.nzf_Typ = 39 " +
                 "AND f.nzf_TypObiektu = 1 " +
                 "AND f.nzf_Podtyp = 1 " +
