@@ -465,7 +465,7 @@ namespace zensatia
             var polaWlasneDef = WczytajDefinicje(_log);
 
             // Typy obiektów, dla których brak pola został już zgłoszony.
-            var wnioski = new HashSet<int>();
+            var zgloszoneTypy = new HashSet<int>();
 
             int suma = dokumenty.Count;
             int zakonczone = 0;
@@ -532,14 +532,14 @@ namespace zensatia
                             string infoDemo = UstawieniaGlobalne.PowodDemo == EPowodDemo.BladPobrania
                                 ? "Uwaga: przyczyną trybu demo jest błąd pobrania licencji — sprawdź status licencji."
                                 : "Zakup licencję, aby wysyłać dalej.";
-                            _log.Loguj($"Wersja DEMO — osiągnięto globalny limit {20} wysyłek. {db.Numer} NIE wysłany. {infoDemo}", ERodzajInfo.Ostrzezenie);
+                            _log.Loguj($"Wersja DEMO — osiągnięto globalny limit {LicznikWysylekDemo.LIMIT_GLOBALNY} wysyłek. {db.Numer} NIE wysłany. {infoDemo}", ERodzajInfo.Ostrzezenie);
                             wynik.Pominiete++;
                             continue;
                         }
                         if (LicznikWysylekDemo.OsiagnietoLimitUruchomienia())
                         {
                             Raport(postep, zakonczone, suma, "Demo", db, "DEMO — limit na uruchomienie", false, true);
-                            _log.Loguj($"Wersja DEMO — w jednym uruchomieniu wysyłane są maks. {2} wiadomości. {db.Numer}: byłoby wysłane do" +
+                            _log.Loguj($"Wersja DEMO — w jednym uruchomieniu wysyłane są maks. {LicznikWysylekDemo.LIMIT_NA_URUCHOMIENIE} wiadomości. {db.Numer}: byłoby wysłane do" +
                                 $" {db.Email}, ale to wersja demo (nie wysłano).", ERodzajInfo.Ostrzezenie);
                             wynik.Pominiete++;
                             continue;
@@ -562,9 +562,9 @@ namespace zensatia
                     catch (Exception) // pole nie istnieje (komunikat raz na typ obiektu)
                     {
                         maPole = false;
-                        // wnioski is shared by both field checks, so each object type gets at most
-                        // one log entry per run, whichever problem was found first.
-                        if (wnioski.Add(db.TypObiektuPolWlasnych))
+                        // zgloszoneTypy is shared by both field checks, so each object type gets at
+                        // most one log entry per run, whichever problem was found first.
+                        if (zgloszoneTypy.Add(db.TypObiektuPolWlasnych))
                         {
                             string obiekt = PoleWlasneDok.NazwaObiektuSubiekta(db.TypObiektuPolWlasnych) ?? "dokument " + db.Numer;
                             _log.Loguj($"Dokumenty typu „{obiekt}” (np. {db.Numer}) nie mają pola własnego typu Data o nazwie" +
@@ -581,7 +581,7 @@ namespace zensatia
                         && !ZapytaniaSqlService.CzyJestPole(polaWlasneDef, p.NazwaPolaWlasnego, db.TypObiektuPolWlasnych))
                     {
                         maPole = false;
-                        if (wnioski.Add(db.TypObiektuPolWlasnych))
+                        if (zgloszoneTypy.Add(db.TypObiektuPolWlasnych))
                         {
                             string obiekt = PoleWlasneDok.NazwaObiektuSubiekta(db.TypObiektuPolWlasnych) ?? "dokument " + db.Numer;
                             _log.Loguj($"Dokumenty typu „{obiekt}” (np. {db.Numer}) mają pole własne \"{p.NazwaPolaWlasnego}\"" +
