@@ -26,10 +26,10 @@ namespace zensatia.Serwis
                 {
                     // Fallback: the first IPv4 address of this machine. It may be a LAN address
                     // rather than a public one.
-                    var wyniki = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList
+                    var adres = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList
                         .Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                         .FirstOrDefault();
-                    if (wyniki != null) ip = wyniki.ToString();
+                    if (adres != null) ip = adres.ToString();
                 }
                 catch { }
             }
@@ -37,12 +37,12 @@ namespace zensatia.Serwis
             try
             {
                 string hostName = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).HostName;
-                string namePodmiotu = bazaPodmiotu ?? "";
+                string nazwaPodmiotu = bazaPodmiotu ?? "";
                 // The company NIP is appended only when it is set and differs from the licence
                 // NIP. Example: "BAZA" becomes "BAZA(1234567890)".
                 if (!string.IsNullOrEmpty(nipPodmiotu) && !UstawieniaGlobalne.NipZgodny(nipLicencji, nipPodmiotu))
                 {
-                    namePodmiotu += "(" + nipPodmiotu + ")";
+                    nazwaPodmiotu += "(" + nipPodmiotu + ")";
                 }
 
                 UstawieniaGlobalne.ApiZenrilor.WyslijLog(
@@ -51,7 +51,7 @@ namespace zensatia.Serwis
                     UstawieniaGlobalne.Wersja,
                     ip,
                     hostName,
-                    namePodmiotu);
+                    nazwaPodmiotu);
                 return true;
             }
             catch

@@ -458,11 +458,11 @@ namespace zensatia.Serwis
                 ZamknijWlasnegoSubiekta(sesja, subiektyPrzed, startSfery);
 
                 // Po zamknięciu Subiekta czekamy do 30 s, aż wywołanie startu wróci samo.
-                const Int32 oknoPoJegoUstaweniu = 30;
+                const Int32 czekanieNaPowrotStartuSekund = 30;
                 // Killing Subiekt usually makes Uruchom return with an error. This waits up to 30
                 // × 1 s for that, so the start thread can report the failure through the normal
                 // path (exit code 2, Sfera closed in finally).
-                for (Int32 i = 0; i < oknoPoJegoUstaweniu && !_startSferyWrocil; i++)
+                for (Int32 i = 0; i < czekanieNaPowrotStartuSekund && !_startSferyWrocil; i++)
                     Thread.Sleep(1000);
                 // Under the lock the start call either has returned (its thread reports) or will
                 // see _straznikKonczyProces set and wait for Environment.Exit.
